@@ -94,11 +94,16 @@ namespace dramemex {
 
                                 if (cliente != null) {
                                     Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> LinkPoint Component 7070 ligado a: ", DateTime.Now) + cliente.RemoteEndPoint);
+                                    IPAddress origen = ((IPEndPoint)cliente.RemoteEndPoint).Address;
 
                                     Byte[] mensajeR = Encoding.ASCII.GetBytes(new string(' ', 1024));
                                     Array.Clear(mensajeR, 0, mensajeR.Length);
 
-                                    size = cliente.Receive(mensajeR);
+                                    try {
+                                        size = cliente.Receive(mensajeR);
+                                    } catch (SocketException) {
+                                        size = -1;
+                                    }
                                     str = "";
                                     tipo = 0;
                                     if (size < 0) {
@@ -118,7 +123,7 @@ namespace dramemex {
                                                 break;
                                             }
 
-                                            if (caracter == 126) {
+                                            if (caracter == 126 && (IPAddress.IsLoopback(origen) || origen.ToString() == localIP)) {
                                                 cliente.Close();
                                                 quit = 1;
                                                 Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Se solicito cerrar el componente", DateTime.Now));
@@ -186,7 +191,11 @@ namespace dramemex {
 
                                         System.Text.ASCIIEncoding enviar = new System.Text.ASCIIEncoding();
 
-                                        cliente.Send(enviar.GetBytes(resultado));
+                                        try {
+                                            cliente.Send(enviar.GetBytes(resultado));
+                                        } catch (SocketException) {
+                                            Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Error al enviar la respuesta", DateTime.Now));
+                                        }
                                         cliente.Close();
                                         System.Threading.Thread.Sleep(1000);
 
@@ -337,6 +346,7 @@ namespace dramemex {
                         } else {
                             Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Error al crear el Bridge PCL ",
                             DateTime.Now) + puerto + " ");
+                            _socket.Close();
                             return "-6";
                         }
                     }
@@ -345,6 +355,7 @@ namespace dramemex {
 
 
                 } else {
+                    _socket.Close();
                     return "";
                 }
             } catch (Exception e) {
@@ -437,6 +448,7 @@ namespace dramemex {
                         } else {
                             Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Error al crear el Bridge PCL ",
                             DateTime.Now) + puerto + " ");
+                            _socket2.Close();
                             return "-6";
                         }
                     }
@@ -445,6 +457,7 @@ namespace dramemex {
 
 
                 } else {
+                    _socket2.Close();
                     return "";
                 }
             } catch (Exception e) {
@@ -494,11 +507,16 @@ namespace dramemex {
 
                     if (cliente != null) {
                         Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> LinkPoint Component 7077 ligado a: ", DateTime.Now) + cliente.RemoteEndPoint);
+                        IPAddress origen = ((IPEndPoint)cliente.RemoteEndPoint).Address;
 
                         Byte[] mensajeR = Encoding.ASCII.GetBytes(new string(' ', 1024));
                         Array.Clear(mensajeR, 0, mensajeR.Length);
 
-                        size = cliente.Receive(mensajeR);
+                        try {
+                            size = cliente.Receive(mensajeR);
+                        } catch (SocketException) {
+                            size = -1;
+                        }
                         str = "";
                         if (size < 0) {
                             Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Error al recibir los datos", DateTime.Now));
@@ -517,7 +535,7 @@ namespace dramemex {
                                     break;
                                 }
 
-                                if (caracter == 126) {
+                                if (caracter == 126 && (IPAddress.IsLoopback(origen) || origen.ToString() == localIP)) {
                                     cliente.Close();
                                     quit = 1;
                                     Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Se solicito cerrar el componente", DateTime.Now));
@@ -570,7 +588,11 @@ namespace dramemex {
 
                             System.Text.ASCIIEncoding enviar = new System.Text.ASCIIEncoding();
 
-                            cliente.Send(enviar.GetBytes(resultado));
+                            try {
+                                cliente.Send(enviar.GetBytes(resultado));
+                            } catch (SocketException) {
+                                Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Error al enviar la respuesta", DateTime.Now));
+                            }
                             cliente.Close();
                             System.Threading.Thread.Sleep(1000);
 

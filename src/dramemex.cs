@@ -100,7 +100,7 @@ using System.Runtime.InteropServices;
     [MarshalAs(UnmanagedType.LPStr)] string port,
     [MarshalAs(UnmanagedType.LPStr)] string identifier,
     [MarshalAs(UnmanagedType.LPStr)] string ssl_profile,
-    [MarshalAs(UnmanagedType.LPStr)] string result);
+    [MarshalAs(UnmanagedType.LPStr)] StringBuilder result);
     /*
      * Compute the full SN from readerSN (9 bytes)
      * The ReaderSN must have been set via the native method added for MLDP : BluetoothManagement.setDefaultReaderSN

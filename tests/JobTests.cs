@@ -51,12 +51,29 @@ public class JobTests : IDisposable
         }
     }
 
-    static string Send(int port, string line)
+    static string Send(int port, string line, string from = "127.0.0.1")
     {
-        using var client = new TcpClient("127.0.0.1", port);
+        using var client = new TcpClient(new IPEndPoint(IPAddress.Parse(from), 0));
+        client.Connect("127.0.0.1", port);
+        client.ReceiveTimeout = 20000;
         var stream = client.GetStream();
         stream.Write(Encoding.ASCII.GetBytes(line + "\r\n"));
         return new StreamReader(stream, Encoding.ASCII).ReadToEnd();
+    }
+
+    // A client that resets the connection before it sends (no line) or instead of reading the answer.
+    static void SendAndReset(int port, string line)
+    {
+        using var client = new TcpClient("127.0.0.1", port);
+        if (line != null)
+            client.GetStream().Write(Encoding.ASCII.GetBytes(line + "\r\n"));
+        client.Client.Close(0);
+    }
+
+    static void Ip(string args)
+    {
+        using var ip = Process.Start("ip", args);
+        ip.WaitForExit();
     }
 
     [Fact]
@@ -69,6 +86,8 @@ public class JobTests : IDisposable
     [Fact]
     public void RequestsGoToTheBridgeOfTheirType()
     {
+        SendAndReset(7070, null);
+        SendAndReset(7070, "REQUEST:BIN|00|");
         Assert.Equal("REQUEST:BIN|01|", Send(7070, "REQUEST:BIN|01|"));
         Assert.Contains("RX1 (1080) : [REQUEST:BIN|01|]", Log);
         Assert.Equal("REQUEST:XYZ|02|", Send(7070, "REQUEST:XYZ|02|"));
@@ -85,6 +104,8 @@ public class JobTests : IDisposable
     [Fact]
     public void CancelGoesOnlyThrough7077()
     {
+        SendAndReset(7077, null);
+        SendAndReset(7077, "REQUEST:CAN|00|");
         Assert.Equal("REQUEST:CAN|03|", Send(7077, "REQUEST:CAN|03|"));
         Assert.Contains("RX (1090) : [REQUEST:CAN|03|]", Log);
         Assert.StartsWith("RESPONSE:TR0|RESULT:-9|", Send(7077, "REQUEST:TR0|04|"));
@@ -109,6 +130,18 @@ public class JobTests : IDisposable
     [Fact]
     public void TildeStopsEachServerThenTheProcess()
     {
+        // Another host (an address of this namespace that the program did not see at its start)
+        // may not stop the component: a "~" from it goes to the pinpad like any other character.
+        Ip("addr add 10.9.9.9/32 dev lo");
+        try
+        {
+            Assert.Equal("REQUEST:XYZ|~|", Send(7070, "REQUEST:XYZ|~|", "10.9.9.9"));
+            Assert.StartsWith("RESPONSE:TR0|RESULT:-9|", Send(7077, "REQUEST:XYZ|~|", "10.9.9.9"));
+        }
+        finally
+        {
+            Ip("addr del 10.9.9.9/32 dev lo");
+        }
         Send(7070, "~");
         WaitFor("Se cerro el servicio PCL");
         Assert.False(program.HasExited);
