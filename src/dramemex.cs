@@ -143,10 +143,7 @@ using System.Runtime.InteropServices;
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
     public class USB_COMPANION_INFO {
 
-        /// <summary>
-        /// Equals PORT_SIZE; keep the two in step.
-        /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 7)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = PORT_SIZE)]
         public string szPort;
 
         /// <summary>
@@ -155,7 +152,7 @@ using System.Runtime.InteropServices;
         /// </summary>
         public Boolean fActivated;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 248)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_NAME_SIZE)]
         public string szName;
     }
 
@@ -189,15 +186,12 @@ using System.Runtime.InteropServices;
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
     public class BLUETOOTH_COMPANION_INFO {
 
-        /// <summary>
-        /// Equals ADDRESS_SIZE; keep the two in step.
-        /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 13)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = ADDRESS_SIZE)]
         public string Address;
 
         public Boolean fActivated;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 248)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = MAX_NAME_SIZE)]
         public string szName;
     }
     /// <summary>
