@@ -57,9 +57,8 @@ namespace dramemex {
 
                         //inicializando thread listening puerto 7077
 
-                        ThreadStart ts = new ThreadStart(Escucha2);
-                        Thread m_LawClient = new Thread(ts);
-                        m_LawClient.Start();
+                        Thread hiloEscucha2 = new Thread(Escucha2);
+                        hiloEscucha2.Start();
 
 
                         try {
