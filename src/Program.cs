@@ -114,7 +114,7 @@ namespace dramemex {
                                         Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Cliente cerro conexion", DateTime.Now));
                                     } else {
                                         for (int i = 0; i < size; i++) {
-                                            caracter = Convert.ToInt32(mensajeR[i]);
+                                            caracter = mensajeR[i];
 
 
                                             //parsear caracteres indeseables
@@ -188,15 +188,14 @@ namespace dramemex {
                                         }
 
 
-                                        System.Text.ASCIIEncoding enviar = new System.Text.ASCIIEncoding();
 
                                         try {
-                                            cliente.Send(enviar.GetBytes(resultado));
+                                            cliente.Send(Encoding.ASCII.GetBytes(resultado));
                                         } catch (SocketException) {
                                             Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Error al enviar la respuesta", DateTime.Now));
                                         }
                                         cliente.Close();
-                                        System.Threading.Thread.Sleep(1000);
+                                        Thread.Sleep(1000);
 
 
 
@@ -304,7 +303,7 @@ namespace dramemex {
                         }
 
 
-                        responseData = System.Text.Encoding.UTF8.GetString(mensajeR, 0, length);
+                        responseData = Encoding.UTF8.GetString(mensajeR, 0, length);
 
                         Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> RX1 (", DateTime.Now) + puerto + ") : [" + responseData + "]\n");
 
@@ -421,7 +420,7 @@ namespace dramemex {
                         }
 
 
-                        responseData = System.Text.Encoding.UTF8.GetString(mensajeR, 0, length);
+                        responseData = Encoding.UTF8.GetString(mensajeR, 0, length);
 
                         Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> RX (", DateTime.Now) + puerto + ") : [" + responseData + "]\n");
 
@@ -526,7 +525,7 @@ namespace dramemex {
                             Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Cliente cerro conexion", DateTime.Now));
                         } else {
                             for (int i = 0; i < size; i++) {
-                                caracter = Convert.ToInt32(mensajeR[i]);
+                                caracter = mensajeR[i];
 
 
                                 //parsear caracteres indeseables
@@ -585,15 +584,14 @@ namespace dramemex {
                             }
 
 
-                            System.Text.ASCIIEncoding enviar = new System.Text.ASCIIEncoding();
 
                             try {
-                                cliente.Send(enviar.GetBytes(resultado));
+                                cliente.Send(Encoding.ASCII.GetBytes(resultado));
                             } catch (SocketException) {
                                 Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Error al enviar la respuesta", DateTime.Now));
                             }
                             cliente.Close();
-                            System.Threading.Thread.Sleep(1000);
+                            Thread.Sleep(1000);
 
 
 
