@@ -1,11 +1,6 @@
 namespace dramemex { 
 using System;
-using System.Diagnostics.CodeAnalysis;
-using System.Linq;
-using System.Net.Sockets;
 using System.Text;
-
-using Microsoft.Win32;
 using System.Runtime.InteropServices;
 
     /// <summary>
