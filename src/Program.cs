@@ -252,7 +252,7 @@ namespace dramemex {
             string responseData;
             try {
 
-                IPAddress localIP2 = IPAddress.Parse(localIP);
+                IPAddress direccionLocal = IPAddress.Parse(localIP);
                 _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
 
@@ -265,7 +265,7 @@ namespace dramemex {
                     }
 
                     Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Dispositivo 1080 en escucha...", DateTime.Now));
-                    IPEndPoint ePuerto = new IPEndPoint(localIP2, puerto);
+                    IPEndPoint ePuerto = new IPEndPoint(direccionLocal, puerto);
                     try {
 
                         _socket.Connect(ePuerto);
@@ -369,7 +369,7 @@ namespace dramemex {
             string responseData;
             try {
 
-                IPAddress localIP2 = IPAddress.Parse(localIP);
+                IPAddress direccionLocal = IPAddress.Parse(localIP);
                 _socket2 = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
 
@@ -382,7 +382,7 @@ namespace dramemex {
                     }
 
                     Console.WriteLine(String.Format("{0:yyyyMMdd HH:mm: ss} - [LOG] -> Dispositivo 1090 en escucha...", DateTime.Now));
-                    IPEndPoint ePuerto = new IPEndPoint(localIP2, puerto);
+                    IPEndPoint ePuerto = new IPEndPoint(direccionLocal, puerto);
                     try {
 
                         _socket2.Connect(ePuerto);
